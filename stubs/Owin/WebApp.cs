@@ -72,12 +72,6 @@ namespace Microsoft.Owin.Hosting
                     }
                 }
 
-                if (app.Server == null)
-                {
-                    response.StatusCode = (int)HttpStatusCode.NotFound;
-                    return;
-                }
-
                 var message = new HttpRequestMessage(new HttpMethod(request.HttpMethod), request.Url);
                 if (request.HasEntityBody)
                 {
