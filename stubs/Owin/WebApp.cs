@@ -135,7 +135,7 @@ namespace Microsoft.Owin.Hosting
                 finally
                 {
                     listener.Close();
-                    app.Server?.Dispose();
+                    app.Server.Dispose();
                 }
             }
         }

@@ -17,11 +17,7 @@ namespace Hoster.Tests
         [Fact]
         public void Start_KillsLeftoverControl_ServesWebApiWithCors_AndCleansUpOnDispose()
         {
-            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            File.Copy("/bin/sleep", Path.Combine(folder, "EWFAxe"));
-            Process.Start("chmod", "+x " + Path.Combine(folder, "EWFAxe")).WaitForExit();
-            var leftover = Process.Start(Path.Combine(folder, "EWFAxe"), "30");
+            var leftover = Process.Start(TestSupport.NewExecutable("EWFAxe", File.ReadAllBytes("/bin/sleep")), "30");
 
             var appManager = TestSupport.StartAppManager();
             try

@@ -33,15 +33,22 @@ namespace Hoster.Tests
             menu.Items.Cast<ToolStripItem>().Single(item => item.Text == text).PerformClick();
         }
 
-        /// <summary>A folder holding an executable shell script under the given name that writes its arguments to args.txt.</summary>
-        public static string FolderWithRecorder(string fileName)
+        /// <summary>Writes an executable file under the given name into a new folder and returns its path.</summary>
+        public static string NewExecutable(string fileName, byte[] content)
         {
             var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             var path = Path.Combine(folder, fileName);
-            File.WriteAllText(path, "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/args.txt\"\n");
+            File.WriteAllBytes(path, content);
             Process.Start("chmod", "+x " + path).WaitForExit();
-            return folder;
+            return path;
+        }
+
+        /// <summary>A folder holding a shell script under the given name that writes its arguments to args.txt.</summary>
+        public static string FolderWithRecorder(string fileName)
+        {
+            var script = "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/args.txt\"\n";
+            return Path.GetDirectoryName(NewExecutable(fileName, Encoding.UTF8.GetBytes(script)));
         }
 
         public static string WaitForRecordedArgs(string folder)
