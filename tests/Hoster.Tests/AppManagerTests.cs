@@ -1,12 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Runtime.Serialization;
 using System.Threading;
 using System.Windows.Forms;
 using Hoster.Processor;
 using Hoster.Properties;
+using Hoster.Server;
 using Hoster.Server.Controller;
 using Xunit;
 
@@ -110,26 +113,20 @@ namespace Hoster.Tests
         [Fact]
         public void EstimatePass_DisposesOnlyExpiredControls()
         {
-            var appManager = TestSupport.StartAppManager();
-            try
-            {
-                var expired = new RecordingControl();
-                var fresh = new RecordingControl();
-                var controls = appManager.formWs.startup.controls;
-                controls.Add(new AxControl { Control = expired, LastPing = DateTime.Now.AddMinutes(-Settings.Default.SessionTimeoutMinutes - 1) });
-                controls.Add(new AxControl { Control = fresh, LastPing = DateTime.Now });
+            // Without its constructor, whose own first pass on a pool thread would race this one over the list.
+            var appManager = (AppManager)FormatterServices.GetUninitializedObject(typeof(AppManager));
+            appManager.formWs = new FormWs { startup = new Startup { controls = new List<AxControl>() } };
+            var expired = new RecordingControl();
+            var fresh = new RecordingControl();
+            var controls = appManager.formWs.startup.controls;
+            controls.Add(new AxControl { Control = expired, LastPing = DateTime.Now.AddMinutes(-Settings.Default.SessionTimeoutMinutes - 1) });
+            controls.Add(new AxControl { Control = fresh, LastPing = DateTime.Now });
 
-                new EstimateProcessor { AppManager = appManager }.Process().Wait();
+            new EstimateProcessor { AppManager = appManager }.Process().Wait();
 
-                Assert.Same(fresh, controls.Single().Control);
-                Assert.True(expired.CleanedUp);
-                Assert.False(fresh.CleanedUp);
-            }
-            finally
-            {
-                appManager.formWs.startup.controls.Clear();
-                appManager.formWs.Dispose();
-            }
+            Assert.Same(fresh, controls.Single().Control);
+            Assert.True(expired.CleanedUp);
+            Assert.False(fresh.CleanedUp);
         }
     }
 }
