@@ -197,6 +197,8 @@ namespace Hoster
             }
             catch (Exception ex)
             {
+                // A failed setup drops the control, so a later setup click creates a new one.
+                control = null;
                 MessageBox.Show(ex.Message, @"Cannot Perform Setup", MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
             }
@@ -374,10 +376,9 @@ namespace Hoster
                 //wait, since it should not matter
                 estimateProcessor.Process().Wait();
             }
-            catch
+            catch (Exception ex)
             {
-                // The exception itself is discarded; only the fixed error number is logged.
-                Logger.Error("Error with Process, Error Number:{0}", 100);
+                Logger.Error(ex, "Error with Process, Error Number:{0}", 100);
             }
         }
 

@@ -77,10 +77,19 @@ namespace Hoster.Server
                 {
                     foreach (AxControl control in controls)
                     {
-                        control.Control.CleanUp();
-                        // CleanUp must come first, because after the final release the wrapper can
-                        // no longer be called.
-                        Marshal.FinalReleaseComObject(control.Control);
+                        // As in Dispose, one failing control does not stop the rest from being
+                        // released.
+                        try
+                        {
+                            control.Control.CleanUp();
+                            // CleanUp must come first, because after the final release the wrapper can
+                            // no longer be called.
+                            Marshal.FinalReleaseComObject(control.Control);
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Error(ex);
+                        }
                     }
 
                     _config.Dispose();
