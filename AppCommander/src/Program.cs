@@ -27,14 +27,14 @@ namespace AppCommander
                         {
                             // A non-numeric or out-of-range id makes Convert.ToInt32 throw, which
                             // skips the restart and shows the error box instead.
-                            var s = GetProcById(Convert.ToInt32(args[1]));
-                            if (s != null)
+                            var process = GetProcById(Convert.ToInt32(args[1]));
+                            if (process != null)
                             {
-                                if (!s.HasExited)
+                                if (!process.HasExited)
                                 {
                                     // Waits at most five seconds; if the old instance is still
                                     // running after that, the host is launched anyway.
-                                    s.WaitForExit(5000);
+                                    process.WaitForExit(5000);
                                 }
                             }
                         }
