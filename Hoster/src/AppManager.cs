@@ -172,7 +172,7 @@ namespace Hoster
                 FileName = "AppCommander.exe"
             };
 
-            System.Diagnostics.Process.Start(processStartInfo);
+            Process.Start(processStartInfo);
         }
 
         private void PerformSetupItem_Click(object sender, EventArgs e)
